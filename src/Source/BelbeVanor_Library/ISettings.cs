@@ -1,0 +1,8 @@
+namespace BelbeVan.Library
+{
+    public interface ISettings
+    {
+        string ImportDirectory { get; set; }
+        int LocalPortNumber { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace BelbeVan.Library
+{
+    public delegate void ReceivedFileHandler(FileDetails fileDetails);
+}
