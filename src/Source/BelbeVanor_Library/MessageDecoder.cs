@@ -102,7 +102,7 @@ namespace BelbeVan.Library
 
             RemoveAllBytesUpToCurrentIndex();
 
-            if (GetRemainingBufferByteCount() > 30)
+            if ((_decodeState == DecodeState.LookingForMessageStart) && (GetRemainingBufferByteCount() > 30))
             {
                 Decode();
             }

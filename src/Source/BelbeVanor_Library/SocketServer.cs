@@ -66,7 +66,7 @@ namespace BelbeVan.Library
             RemoveSocketClient(socketClient);
             if (OnDisconnectedSocketClient != null)
             {
-                _uiDispatcher.Invoke(OnDisconnectedSocketClient, socketClient);
+                _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, OnDisconnectedSocketClient, socketClient);
             }
         }
 
@@ -90,7 +90,7 @@ namespace BelbeVan.Library
         {
             if (OnLogMessage != null)
             {
-                _uiDispatcher.BeginInvoke(OnLogMessage, message);
+                _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, OnLogMessage, message);
             }
         }
 
@@ -98,7 +98,7 @@ namespace BelbeVan.Library
         {
             if (ReceiveFileProgress != null)
             {
-                _uiDispatcher.BeginInvoke(ReceiveFileProgress, fileProgress);
+                _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, ReceiveFileProgress, fileProgress);
             }
         }
 
@@ -152,7 +152,7 @@ namespace BelbeVan.Library
         {
             if (OnLogMessage != null)
             {
-                _uiDispatcher.BeginInvoke(OnLogMessage, message);
+                _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, OnLogMessage, message);
             }
         }
 
