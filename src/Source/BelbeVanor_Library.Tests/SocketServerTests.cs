@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 using Peer = BelbeVan.RemotePeer.RemotePeer;
 
@@ -35,6 +36,14 @@ namespace BelbeVan.Library.Tests
             {
                 Assert.True(server.Started);
                 server.WaitForLog(string.Format("Waiting for remote client to connect @127.0.0.1:{0}", server.Port));
+                // devices that drop at once do not stop the next one from being accepted
+                for (int i = 0; i < 20; i++)
+                {
+                    TcpClient dropped = new TcpClient { LingerState = new LingerOption(true, 0) };
+                    dropped.Connect(IPAddress.Loopback, server.Port);
+                    dropped.Close();
+                }
+                server.Connect().Close();
             }
         }
 
@@ -58,6 +67,9 @@ namespace BelbeVan.Library.Tests
                 byte[] answer = Read(device, MessageType.ProtocolVersion);
                 Assert.Equal(MessageDecoder.CURRENT_PROTOCOL_VERSION, BitConverter.ToInt32(answer, 0));
                 server.WaitForLog("Version: 1");
+                // a version message right behind another message in the same read
+                Peer.Send(device.GetStream(), TextMessage("first").Concat(VersionMessage).ToArray());
+                Read(device, MessageType.ProtocolVersion);
             }
         }
 
@@ -95,6 +107,14 @@ namespace BelbeVan.Library.Tests
                 Assert.Equal(2, server.WaitFor<FileProgress>(progress => progress.FileIndex == 1).FileCount);
                 Assert.Equal(first, File.ReadAllBytes(firstPath));
                 Assert.Equal(second, File.ReadAllBytes(Path.Combine(server.Settings.ImportDirectory, "second.txt")));
+
+                // a name with a folder part is written into the import directory
+                string outside = Path.Combine(server.Settings.ImportDirectory, "outside.txt");
+                server.Settings.ImportDirectory = Directory.CreateDirectory(Path.Combine(server.Settings.ImportDirectory, "import")).FullName;
+                Peer.Send(device.GetStream(), Peer.Frame(MessageType.SendFile, Peer.SendFileData(1, 1, 1, "../outside.txt", second)));
+                Assert.Equal("outside.txt", Encoding.ASCII.GetString(Read(device, MessageType.ReceivedFile)));
+                Assert.False(File.Exists(outside));
+                Assert.Equal(second, File.ReadAllBytes(Path.Combine(server.Settings.ImportDirectory, "outside.txt")));
             }
         }
 
@@ -167,6 +187,21 @@ namespace BelbeVan.Library.Tests
                 server.WaitForLog(string.Format("Remote client (127.0.0.1:{0}) disconnected.", port));
                 server.WaitFor<SocketClient>(client => client.PortNumber == port).Close();
                 Assert.False(server.Server.SendMessage("too late", "127.0.0.1", port));
+
+                // a client that its caller closes while it reads is reported as disconnected
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                using (TcpClient closed = new TcpClient())
+                {
+                    closed.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                    SocketClient client = new SocketClient(listener.AcceptTcpClient(), server.Settings);
+                    ManualResetEvent disconnected = new ManualResetEvent(false);
+                    client.Disconnected += socketClient => disconnected.Set();
+                    client.StartReading();
+                    client.Close();
+                    Assert.True(disconnected.WaitOne(10000));
+                }
+                listener.Stop();
             }
         }
 

@@ -102,7 +102,7 @@ namespace BelbeVan.Library
 
             RemoveAllBytesUpToCurrentIndex();
 
-            if ((_decodeState == DecodeState.LookingForMessageStart) && (GetRemainingBufferByteCount() > 30))
+            if ((_decodeState == DecodeState.LookingForMessageStart) && (GetRemainingBufferByteCount() > 3))
             {
                 Decode();
             }
@@ -296,7 +296,7 @@ namespace BelbeVan.Library
             }
             string fileName = ReadString(_fileNameLength);
 
-            _fileSavePath = Path.Combine(_settings.ImportDirectory, fileName);
+            _fileSavePath = Path.Combine(_settings.ImportDirectory, Path.GetFileName(fileName));
             if (!DeleteFileIfItExists(_fileSavePath))
             {
                 // error deleting previous file

@@ -80,7 +80,7 @@ namespace BelbeVan.Library
                 Array.Clear(_readBuffer,0,_readBuffer.Length);
                 _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, OnRead, null);
             }
-            catch (IOException e)
+            catch (Exception e)
             {
                 OnDisconnected(e.Message);
             }

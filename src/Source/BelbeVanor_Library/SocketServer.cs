@@ -49,11 +49,11 @@ namespace BelbeVan.Library
             {
                 TcpListener tcpListener = (TcpListener)result.AsyncState;
                 TcpClient tcpClient = tcpListener.EndAcceptTcpClient(result);
+                tcpListener.BeginAcceptTcpClient(OnAcceptTcpClient, tcpListener);
                 SocketClient socketClient = new SocketClient(tcpClient, _settings);
                 AddSocketClient(socketClient);
                 LogMessage(string.Format("Remote client connected ({0}:{1})", socketClient.IpAddress, socketClient.PortNumber));
                 socketClient.StartReading();
-                tcpListener.BeginAcceptTcpClient(OnAcceptTcpClient, tcpListener);
             }
             catch (Exception exception)
             {
@@ -75,7 +75,7 @@ namespace BelbeVan.Library
             socketClient.LogMessage += socketClient_OnLogMessage;
             socketClient.Disconnected += socketClient_Disconnected;
             socketClient.ReceiveFileProgress += SocketClient_ReceiveFileProgress;
-            _socketClients.Add(socketClient);
+            lock (_socketClients) _socketClients.Add(socketClient);
         }
 
         private void RemoveSocketClient(SocketClient socketClient)
@@ -83,7 +83,7 @@ namespace BelbeVan.Library
             socketClient.LogMessage -= socketClient_OnLogMessage;
             socketClient.Disconnected -= socketClient_Disconnected;
             socketClient.ReceiveFileProgress -= SocketClient_ReceiveFileProgress;
-            _socketClients.Remove(socketClient);
+            lock (_socketClients) _socketClients.Remove(socketClient);
         }
 
         private void socketClient_OnLogMessage(string message)
@@ -119,11 +119,14 @@ namespace BelbeVan.Library
 
         public bool SendMessage(string message, string ipAddress, int portNumber)
         {
-            foreach (SocketClient socketClient in _socketClients)
+            lock (_socketClients)
             {
-                if ((socketClient.IpAddress == ipAddress) && (socketClient.PortNumber == portNumber))
+                foreach (SocketClient socketClient in _socketClients)
                 {
-                    return socketClient.SendMessage(message);
+                    if ((socketClient.IpAddress == ipAddress) && (socketClient.PortNumber == portNumber))
+                    {
+                        return socketClient.SendMessage(message);
+                    }
                 }
             }
             return false;
