@@ -1,4 +1,4 @@
 namespace BelbeVan.Library
 {
-    public delegate void LogMessageandler(string message);
+    public delegate void LogMessageHandler(string message);
 }

@@ -49,7 +49,7 @@ namespace BelbeVan.Library
         public event ReceivedTextMessageHandler ReceivedTextMessage;
         public event ReceivedFileHandler ReceivedFile;
         public event ErrorHandler Error;
-        public event LogMessageandler LogMessage;
+        public event LogMessageHandler LogMessage;
         public event ReceiveFileProgressHandler ReceiveFileProgress;
 
         public MessageDecoder(ISettings settings)

@@ -17,7 +17,7 @@ namespace BelbeVan.Library
         private MessageDecoder _messageDecoder;
         private MessageEncoder _messageEncoder;
 
-        public event LogMessageandler LogMessage;
+        public event LogMessageHandler LogMessage;
         public event DisconnectedHandler Disconnected;
         public event ReceiveFileProgressHandler ReceiveFileProgress;
 

@@ -15,7 +15,7 @@ namespace BelbeVan.Library
         private List<SocketClient> _socketClients = new List<SocketClient>();
         private ISettings _settings;
 
-        public event LogMessageandler OnLogMessage;
+        public event LogMessageHandler OnLogMessage;
         public event OnDisconnectedSocketClientHandler OnDisconnectedSocketClient;
         public event ReceiveFileProgressHandler ReceiveFileProgress;
 
